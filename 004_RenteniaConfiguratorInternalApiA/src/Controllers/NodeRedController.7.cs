@@ -1,0 +1,6 @@
+namespace Rentenia.Configurator.InternalApi.Application.Controllers;
+
+/// <inheritdoc />
+public partial class NodeRedController : INodeRedController
+{
+}
