@@ -16,10 +16,7 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers;
 /// Adds one configured device to the Node-RED flows. It reads the whole flow document, edits it in
 /// memory, and writes it back only if nodes were added.
 /// </summary>
-public class NodeRedController(INodeRedApiClient nodeRedClient, NodeRedHelper nodeRedHelper, IWebSocketManager websocketManager) : INodeRedController {
-   private readonly INodeRedApiClient _nodeRedClient = nodeRedClient;
-   private readonly NodeRedHelper _nodeRedHelper = nodeRedHelper;
-   private readonly IWebSocketManager _websocketManager = websocketManager;
+public partial class NodeRedController : INodeRedController {
 
    public async Task<bool> AddDevice(Guid feedbackClientId, DeviceInfo deviceInfo, CancellationToken cancellationToken) {
       bool result = false;

@@ -1,4 +1,5 @@
 using Rentenia.Configurator.Infrastructure.NodeRedClient;
+using Rentenia.Configurator.Infrastructure.NodeRedClient.Model;
 using Rentenia.Configurator.Infrastructure.WebSocket;
 using Rentenia.Configurator.InternalApi.Application.Utilities;
 using Rentenia.Configurator.InternalApi.Dto;
@@ -262,7 +263,7 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                     // can compare it against its current revision.
                     string newNodeRedJson = json.ToString();
 
-                    NodeRedResultMessage response = await _nodeRedClient.SetFlows(newNodeRedJson, cancellationToken);
+                    SetFlowsResponse response = await _nodeRedClient.SetFlows(newNodeRedJson, cancellationToken);
                     // A new rev means the engine accepted the flows. An equal rev is treated as
                     // failure, and result stays false. The success message prints the old rev
                     // taken from json and not response.Rev.
@@ -356,7 +357,7 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
 
                     string newNodeRedJson = json.ToString();
 
-                    NodeRedResultMessage response = await _nodeRedClient.SetFlows(newNodeRedJson, cancellationToken);
+                    SetFlowsResponse response = await _nodeRedClient.SetFlows(newNodeRedJson, cancellationToken);
                     // As in EditDevice, success is shown only by a changed rev.
                     if (response.Rev != (string)json["rev"])
                     {

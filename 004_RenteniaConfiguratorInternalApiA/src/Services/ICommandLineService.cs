@@ -26,6 +26,6 @@ public interface ICommandLineService
     /// </item>
     /// </list>
     /// </returns>
-    public Task<(bool,string[])> InstallNpmPackagesIfNeeded(string[] packageNames, CancellationToken cancellationToken);
+    public Task<(bool result, string[] executionInfos)> InstallNpmPackagesIfNeeded(string[] packageNames, CancellationToken cancellationToken);
     
 }

@@ -1,0 +1,10 @@
+namespace Rentenia.Configurator.InternalApi.Dto;
+
+public class SerialConfiguration
+{
+    public string SerialPort { get; set; }
+    public int Baudrate { get; set; }
+    public string Parity { get; set; }
+    public int DataBits { get; set; }
+    public int StopBits { get; set; }
+}
