@@ -63,13 +63,7 @@ public class NodeRedApiClient : INodeRedApiClient
             throw new NodeRedApiException(response.StatusCode, "Api Error");
         }
 
-        // Rev is the raw response body, not parsed JSON.
-        var revString = await response.Content.ReadAsStringAsync();
-        
-        return new SetFlowsResponse()
-        {
-            Rev = revString
-        };
+        return await ParseResponse<SetFlowsResponse>(response, cancellationToken);
     }
     
     private async Task EnsureSuccessStatusCode(HttpResponseMessage response)

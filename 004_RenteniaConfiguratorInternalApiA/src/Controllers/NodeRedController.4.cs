@@ -265,8 +265,7 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
 
                     SetFlowsResponse response = await _nodeRedClient.SetFlows(newNodeRedJson, cancellationToken);
                     // A new rev means the engine accepted the flows. An equal rev is treated as
-                    // failure, and result stays false. The success message prints the old rev
-                    // taken from json and not response.Rev.
+                    // failure, and result stays false.
                     if (response.Rev != (string)json["rev"])
                     {
                         await _websocketManager.TryToSendFeedbackMessagesAsync(
@@ -278,7 +277,7 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                                     new FeedbackMessage
                                     {
                                         CommandType = FeedbackMessageCommandType.Log,
-                                        Message = $"Successfuly updated Node-Red flow with new rev{(string)json["rev"]}"
+                                        Message = $"Successfuly updated Node-Red flow with new rev {response.Rev}"
                                     }
                                 ]
                             }, cancellationToken);
