@@ -38,6 +38,7 @@ public class CommandLineService : ICommandLineService
                 .Wrap("npm")
                 .WithArguments("list")
                 .WithWorkingDirectory(nodeRedPath)
+                .WithValidation(CommandResultValidation.None)
                 .ExecuteBufferedAsync();
 
             _logger.LogInformation(
@@ -67,6 +68,7 @@ public class CommandLineService : ICommandLineService
                             .Wrap("npm")
                             .WithArguments(new[] { "install", "--", packageName })
                             .WithWorkingDirectory(nodeRedPath)
+                            .WithValidation(CommandResultValidation.None)
                             .ExecuteBufferedAsync();
 
                         _logger.LogInformation(
@@ -99,6 +101,7 @@ public class CommandLineService : ICommandLineService
                         .Wrap("sudo")
                         .WithArguments("systemctl restart nodered")
                         .WithWorkingDirectory(nodeRedPath)
+                        .WithValidation(CommandResultValidation.None)
                         .ExecuteBufferedAsync();
 
                     if (result1.IsSuccess)
