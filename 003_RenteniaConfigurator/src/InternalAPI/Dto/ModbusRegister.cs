@@ -3,8 +3,8 @@ using Newtonsoft.Json;
 namespace Rentenia.Configurator.InternalApi.Dto;
 
 /// <summary>
-/// One register of a device's flex getter function. The JSON names are the keys that the
-/// function's register list uses.
+/// One register of a device's flex getter function. DataType is written as "datatype", the key
+/// that the function's register list uses and GetConfiguration reads.
 /// </summary>
 public class ModbusRegister
 {
