@@ -38,10 +38,10 @@ public class HostTests : IClassFixture<ConfiguratorFactory>
         var browser = await _factory.ConnectBrowser();
         var nodeRed = await _factory.ConnectSocket("ws/nodered");
 
-        await nodeRed.SendAsync(Encoding.UTF8.GetBytes("{\"logic_id\":\"L1\"}"), WebSocketMessageType.Text, true, CancellationToken.None);
+        await nodeRed.SendAsync(Encoding.UTF8.GetBytes("{\"logic_id\":\"L1\",\"projectname\":\"Käserei Süd\"}"), WebSocketMessageType.Text, true, CancellationToken.None);
 
         Assert.NotEqual(Guid.Empty, browser.ClientId);
-        Assert.True(await browser.Received("{\"logic_id\":\"L1\"}"));
+        Assert.True(await browser.Received("{\"logic_id\":\"L1\",\"projectname\":\"Käserei Süd\"}"));
     }
 
     [Fact]

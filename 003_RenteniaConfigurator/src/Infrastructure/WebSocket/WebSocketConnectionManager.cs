@@ -93,7 +93,7 @@ public class WebSocketConnectionManager : IWebSocketManager
     {
         foreach (var browser in _browserSockets.Where(x => x.Value.ConnectionType == "browser"))
             if (browser.Key.State == WebSocketState.Open)
-                await browser.Key.SendAsync(Encoding.ASCII.GetBytes(msgContent), WebSocketMessageType.Text, true,
+                await browser.Key.SendAsync(Encoding.UTF8.GetBytes(msgContent), WebSocketMessageType.Text, true,
                     cancellationToken);
     }
 }
