@@ -4,8 +4,6 @@ using System.Text;
 using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -74,13 +72,32 @@ public class HostTests : IClassFixture<ConfiguratorFactory>
     public async Task WebSocketHealthCheckOpensTheBrowserSocketOnALoopbackPort()
     {
         using var factory = new ConfiguratorFactory();
-        factory.UseKestrel(options => options.Listen(IPAddress.Loopback, 0));
-        factory.StartServer();
-        var address = factory.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.Single();
+        var address = factory.StartOnLoopback();
         using var client = new WebSocketHumbleClient(new ClientWebSocket());
 
-        Assert.True(await WebSocketHelpers.CheckIfWebSocketIsHealthy(address.Replace("http", "ws") + "/ws/browser", client));
+        Assert.True(await WebSocketHelpers.CheckIfWebSocketIsHealthy(address + "/ws/browser", client));
         Assert.Equal(WebSocketState.Closed, client.State);
+    }
+
+    [Fact]
+    public async Task ABrowserThatDropsWithoutAClosingHandshakeIsUnregistered()
+    {
+        using var factory = new ConfiguratorFactory();
+        var address = factory.StartOnLoopback();
+        var manager = factory.Services.GetRequiredService<WebSocketConnectionManager>();
+        using var browser = new ClientWebSocket();
+        await browser.ConnectAsync(new Uri(address + "/ws/browser"), CancellationToken.None);
+        await browser.ReceiveAsync(new byte[1024], CancellationToken.None);
+        Assert.Equal(1, manager.GetSocketsCount("browser"));
+
+        browser.Abort();
+
+        for (var i = 0; i < 50 && manager.GetSocketsCount("browser") > 0; i++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.Equal(0, manager.GetSocketsCount("browser"));
     }
 
     [Fact]

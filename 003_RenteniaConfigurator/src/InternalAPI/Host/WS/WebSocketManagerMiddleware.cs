@@ -109,5 +109,12 @@ public class WebSocketManagerMiddleware
                 _logger.LogError($"Error during processing - {e.Message}, stackTrace: {e.StackTrace}", e);
             }
         }
+
+        // A client that drops without a close frame leaves the loop on an aborted socket that
+        // OnDisconnected never saw, so it is unregistered here.
+        using (var scope = _scopeFactory.CreateScope())
+        {
+            scope.ServiceProvider.GetRequiredService<WebSocketConnectionManager>().RemoveAnyDisconnectedSockets();
+        }
     }
 }
