@@ -12,7 +12,16 @@ public static class WebSocketHelpers
         var uri = new Uri(websocketUrl);
         var isHealthy = false;
 
-        await webSocketClient.ConnectAsync(uri, cancellationToken);
+        try
+        {
+            await webSocketClient.ConnectAsync(uri, cancellationToken);
+        }
+        catch (WebSocketException)
+        {
+            // An endpoint that is down or refuses the connection is not healthy.
+            return false;
+        }
+
         if (webSocketClient.State == WebSocketState.Open)
             isHealthy = true;
         

@@ -22,6 +22,6 @@ public abstract class MessageHandlerBase
         if (socket.State != WebSocketState.Open)
             return;
 
-        await socket.SendAsync(new ArraySegment<byte>(message), WebSocketMessageType.Binary, true, default);
+        await socket.SendAsync(new ArraySegment<byte>(message), WebSocketMessageType.Binary, true, cancellationToken);
     }
 }
