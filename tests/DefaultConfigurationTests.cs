@@ -69,6 +69,22 @@ public class DefaultConfigurationTests : IClassFixture<ConfiguratorFactory>
     }
 
     [Fact]
+    public async Task EditDefaultConfigurationLeavesAFormatterWithoutItsLogdataMarker()
+    {
+        NodeRed.Flows = JArray.Parse("""
+            [
+              {"id": "e1", "type": "exec", "command": "ifconfig"},
+              {"id": "m1", "type": "function", "name": "prepare mqtt message", "func": "global.set('logdata', msg.payload);\nreturn msg;"}
+            ]
+            """);
+        var browser = await _factory.ConnectBrowser();
+
+        Assert.True(await EditDefaults(browser));
+
+        Assert.Equal("global.set('logdata', msg.payload);\nreturn msg;", (string)NodeRed.Node("m1")["func"]);
+    }
+
+    [Fact]
     public async Task GetConfigurationReadsBackTheDefaultsAndTheAddedDevices()
     {
         NodeRed.Flows = [];

@@ -236,17 +236,20 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                             // Locate position to add code
                             int posToAdd = funcAsText.IndexOf("// **Sla de bijgewerkte logdata");
                             // This falls back to the global.set of logdata. If neither marker
-                            // exists, IndexOf returns -1 and Insert throws.
+                            // exists, the function is left as it is.
                             if(posToAdd < 0) {
                                 posToAdd = funcAsText.IndexOf("global.set(\"logdata\", newLogdata)");
                             }
-                            prepareMqttMessageNode["func"] = funcAsText.Insert(posToAdd, _nodeRedHelper.GetDataFormatterPulseCalculationLogic());
-
-                            await _websocketManager.TryToSendFeedbackMessagesAsync(new FeedbackMessages
+                            if (posToAdd >= 0)
                             {
-                                ClientId = feedbackClientId,
-                                Messages = new[] { new FeedbackMessage { CommandType = FeedbackMessageCommandType.Information, Message = $"For node 'prepare mqtt message' added pulse calculations" } }
-                            }, cancellationToken);
+                                prepareMqttMessageNode["func"] = funcAsText.Insert(posToAdd, _nodeRedHelper.GetDataFormatterPulseCalculationLogic());
+
+                                await _websocketManager.TryToSendFeedbackMessagesAsync(new FeedbackMessages
+                                {
+                                    ClientId = feedbackClientId,
+                                    Messages = new[] { new FeedbackMessage { CommandType = FeedbackMessageCommandType.Information, Message = $"For node 'prepare mqtt message' added pulse calculations" } }
+                                }, cancellationToken);
+                            }
                         }
                     }
 
