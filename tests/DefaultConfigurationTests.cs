@@ -18,10 +18,10 @@ public class DefaultConfigurationTests : IClassFixture<ConfiguratorFactory>
     private static readonly BrokerSettings Broker = new() { Host = "localhost", Port = "1883" };
 
     private async Task<bool> AddDefaults(BrowserSocket browser) =>
-        (bool)await _factory.Call(HttpMethod.Post, "default-configuration?localId=L1&projectName=Farm", browser, Broker);
+        (bool)await _factory.Call(HttpMethod.Post, "default-configuration?localId=L1&projectName=My%20Farm", browser, Broker);
 
     private async Task<bool> EditDefaults(BrowserSocket browser) =>
-        (bool)await _factory.Call(HttpMethod.Put, "default-configuration?logicId=L2&projectName=Barn", browser, new BrokerSettings { Host = "mqtt.rentenia.local", Port = "8883" });
+        (bool)await _factory.Call(HttpMethod.Put, "default-configuration?logicId=L2&projectName=My%20Barn", browser, new BrokerSettings { Host = "mqtt.rentenia.local", Port = "8883" });
 
     private static DeviceInfo Device(string communicationProtocol, string type, string settings) => new()
     {
@@ -57,7 +57,7 @@ public class DefaultConfigurationTests : IClassFixture<ConfiguratorFactory>
         await EditDefaults(browser);
 
         var configuration = await _factory.Call(HttpMethod.Get, "configuration", browser);
-        Assert.Equal(("L2", "Barn"), ((string)configuration["logicId"], (string)configuration["projectName"]));
+        Assert.Equal(("L2", "My Barn"), ((string)configuration["logicId"], (string)configuration["projectName"]));
         Assert.Equal(("mqtt.rentenia.local", "8883"), ((string)configuration["brokerSettings"]["host"], (string)configuration["brokerSettings"]["port"]));
         var websocketOut = Assert.Single(NodeRed.Nodes("websocket out"));
         Assert.Equal("ws://localhost:5000/ws/nodered", (string)NodeRed.Node((string)websocketOut["client"])["path"]);
@@ -97,7 +97,7 @@ public class DefaultConfigurationTests : IClassFixture<ConfiguratorFactory>
 
         var configuration = await _factory.Call(HttpMethod.Get, "configuration", browser);
 
-        Assert.Equal(("L1", "Farm", "localhost"), ((string)configuration["logicId"], (string)configuration["projectName"], (string)configuration["brokerSettings"]["host"]));
+        Assert.Equal(("L1", "My Farm", "localhost"), ((string)configuration["logicId"], (string)configuration["projectName"], (string)configuration["brokerSettings"]["host"]));
         var devices = configuration["configuredDevices"];
         Assert.Equal(["TCP meter", "RTU meter", "P1 meter"], devices.Select(x => (string)x["name"]));
         Assert.Equal(["TCP", "RTU", "P1"], devices.Select(x => (string)x["communicationProtocolType"]));

@@ -3,6 +3,7 @@ using Rentenia.Configurator.Infrastructure.NodeRedClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
+using System.Text.RegularExpressions;
 
 namespace Rentenia.Configurator.InternalApi.Application.Controllers
 {
@@ -83,10 +84,11 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                                                         .First(x => x.Contains("logic_id:\""))
                                                         .Split(",");
 
-                        // Single throws if a key is missing or appears twice in the literal; a
-                        // comma inside a quoted value also breaks the pairs apart.
+                        // Single throws if logic_id is missing or appears twice in the literal; a
+                        // comma inside a quoted value also breaks the pairs apart. The project
+                        // name is read from the unstripped code, so a space in it stays.
                         configuration.LogicId = nodeWithInformation.Single(x => x.StartsWith("logic_id:")).Replace("logic_id:", "").Replace("\"", "");
-                        configuration.ProjectName = nodeWithInformation.Single(x => x.StartsWith("projectname:")).Replace("projectname:", "").Replace("\"", "");
+                        configuration.ProjectName = Regex.Match((string)nodeWithInfoAboutProject["func"], "projectname:\\s*\"([^\"]*)\"").Groups[1].Value;
                     }
                     else
                     {

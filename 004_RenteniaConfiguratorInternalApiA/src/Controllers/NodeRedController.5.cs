@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using Rentenia.Configurator.InternalApi.Application.Utilities;
@@ -74,31 +75,27 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
 
                         if(string.IsNullOrEmpty(logicIdPart))
                         {
-                            // An empty value can only be replaced by matching the spaced form
-                            // logic_id: "" in the original text; a body written as logic_id:""
-                            // without the space stays unchanged.
-                            funcBody = funcBody.Replace("logic_id: \"\"", $"logic_id: \"{logicId}\"");
+                            // An empty value is filled in with or without a space after the colon.
+                            funcBody = Regex.Replace(funcBody, "logic_id:\\s*\"\"", _ => $"logic_id: \"{logicId}\"");
                         }
                         else
                         {
-                            // This replaces every occurrence of the old value anywhere in the
-                            // function, not just the logic_id field. With an old id of 12 and a
-                            // new id of 34, a literal 12 elsewhere in the body also becomes 34.
-                            funcBody = funcBody.Replace(logicIdPart, logicId);
+                            // Only the logic_id field's value is replaced, not the same text
+                            // elsewhere in the function.
+                            funcBody = Regex.Replace(funcBody, "logic_id:\\s*\"[^\"]*\"", _ => $"logic_id: \"{logicId}\"");
                         }
-                        // The pair list comes from the stripped text, so quotes and spaces in the
-                        // value are already gone. A value holding a space, such as My Project, is
-                        // read as MyProject and will not be found in the unstripped body.
+                        // The pair list comes from the stripped text, so the old value is matched
+                        // in the body by its field, not by its text: a name holding a space, such
+                        // as My Project, is read here as MyProject.
                         var projectNamePart = p.Single(x => x.StartsWith("projectname:")).Replace("projectname:", "").Replace("\"", "");
                         if(string.IsNullOrEmpty(projectNamePart))
                         {
-                            funcBody = funcBody.Replace("projectname: \"\"", $"projectname: \"{projectName}\"");
+                            funcBody = Regex.Replace(funcBody, "projectname:\\s*\"\"", _ => $"projectname: \"{projectName}\"");
                         }
                         else
                         {
-                            // Like the logic id, this replaces every occurrence of the old project
-                            // name in the function body.
-                            funcBody = funcBody.Replace(projectNamePart, projectName);
+                            // Like the logic id, only the projectname field's value is replaced.
+                            funcBody = Regex.Replace(funcBody, "projectname:\\s*\"[^\"]*\"", _ => $"projectname: \"{projectName}\"");
                         }
                         localLogDataListener["func"] = funcBody;
                     }
