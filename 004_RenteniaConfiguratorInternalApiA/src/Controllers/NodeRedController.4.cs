@@ -195,9 +195,10 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                 else if (deviceInfo.CommunicationProtocol == "SERIAL"
                    && deviceInfo.CommunicationProtocolType == "P1")
                 {
-                    // Settings are deserialized before the function lookup. A null or malformed
-                    // Settings string throws here even when no node matches.
-                    SerialConfiguration config = JsonConvert.DeserializeObject<SerialConfiguration>(deviceInfo.Settings);
+                    // Settings are deserialized before the function lookup. A malformed Settings
+                    // string throws here even when no node matches; without Settings the serial
+                    // port is left as it is, as in the Modbus branches.
+                    SerialConfiguration config = string.IsNullOrEmpty(deviceInfo.Settings) ? null : JsonConvert.DeserializeObject<SerialConfiguration>(deviceInfo.Settings);
 
                     JToken devFunction = array.FirstOrDefault(x =>
                         (string)x["type"] == "function"
@@ -227,7 +228,7 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                         // output wires, across all ports.
                         JToken serialInNode = array.FirstOrDefault(x => (string)x["type"] == "serial in"
                                                             && x["wires"].SelectMany(y => y).Values<string>().Contains((string)devFunction["id"]));
-                        if (serialInNode != null)
+                        if (serialInNode != null && config != null)
                         {
                             // First() throws when the referenced serial-port config node is
                             // absent.
