@@ -99,14 +99,17 @@ public class DeviceTests : IClassFixture<ConfiguratorFactory>
     {
         var flows = JArray.Parse(WrittenFlows);
         flows.Remove(flows.Single(x => (string)x["id"] == "p1"));
-        flows.Single(x => (string)x["id"] == "f1")["func"] = "const device = \"energyMeter\";\nreturn null;";
+        flows.Single(x => (string)x["id"] == "f1")["func"] = "const device = 'energyMeter';\nconst assetId = msg.assetId;\nreturn null;";
+        flows.Single(x => (string)x["id"] == "f2")["func"] = "msg.deviceId = msg.payload.id;\n// msg.deviceType = \"old\";\nmsg.deviceType = \"P1\";\nreturn msg;";
         NodeRed.Flows = flows;
         var browser = await _factory.ConnectBrowser();
 
         var configuration = await _factory.Call(HttpMethod.Get, "configuration", browser);
 
         Assert.Null((string)configuration["logicId"]);
-        Assert.Equal(1, (int)JObject.Parse((string)configuration["configuredDevices"][0]["settings"])["slaveId"]);
+        var devices = configuration["configuredDevices"];
+        Assert.Equal(("unknown", null, "P1"), ((string)devices[0]["deviceType"], (string)devices[0]["assetId"], (string)devices[1]["deviceType"]));
+        Assert.Equal(1, (int)JObject.Parse((string)devices[0]["settings"])["slaveId"]);
         Assert.True(await browser.Received("Node with information about the project not found!"));
         Assert.True(await browser.Received("Modbus slave address not found"));
     }

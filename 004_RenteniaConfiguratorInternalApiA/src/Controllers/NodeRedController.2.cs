@@ -177,24 +177,26 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                                             // asset id.
                                             RemoveComments(linesOfCode);
 
-                                            // Only the first matching line is used, and its value
-                                            // is the text between the first pair of double quotes.
-                                            // A line such as const device = 'x' with single quotes
-                                            // has no second element and throws.
-                                            string deviceTypeVar = linesOfCode.FirstOrDefault(x => x.Contains("const device")
+                                            // Only the first matching line with a double quote is
+                                            // used, and its value is the text between the first pair
+                                            // of double quotes. A line such as const device = 'x'
+                                            // with single quotes is passed over.
+                                            string deviceTypeVar = linesOfCode.FirstOrDefault(x => (x.Contains("const device")
                                                                             || x.Contains("const deviceType")
                                                                             || x.Contains("var device")
                                                                             || x.Contains("var deviceType")
                                                                             || x.Contains("let device")
-                                                                            || x.Contains("let deviceType")
+                                                                            || x.Contains("let deviceType"))
+                                                                            && x.Contains("\"")
                                                                         );
                                             if (deviceTypeVar is not null)
                                             {
                                                 devInfo.DeviceType = deviceTypeVar.Split("\"")[1];
                                             }
 
-                                            string assetIdVar = linesOfCode.FirstOrDefault(x => x.Contains("const assetId")
-                                                                            || x.Contains("let assetId")
+                                            string assetIdVar = linesOfCode.FirstOrDefault(x => (x.Contains("const assetId")
+                                                                            || x.Contains("let assetId"))
+                                                                            && x.Contains("\"")
                                                                         );
                                             if (assetIdVar is not null)
                                             {
@@ -346,15 +348,17 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                                         devInfo.CommunicationProtocolType = "P1";
                                     }
 
-                                    // Unlike the Modbus case, comments are not removed here, so a
-                                    // commented-out msg.device line can still be matched.
+                                    // As in the Modbus case, comments are removed first so a
+                                    // commented-out msg.device line is not matched.
                                     string[] linesOfCode = ((string)connectedNodes[0]["func"]).Split("\n");
+                                    RemoveComments(linesOfCode);
 
                                     // The "msg.device" test already covers "msg.deviceType"; the
-                                    // first line with either is used, with its value taken from
-                                    // between the first two double quotes.
-                                    string deviceTypeVar = linesOfCode.FirstOrDefault(x => x.Contains("msg.device")
-                                                                    || x.Contains("msg.deviceType")
+                                    // first line with either and a double quote is used, with its
+                                    // value taken from between the first two double quotes.
+                                    string deviceTypeVar = linesOfCode.FirstOrDefault(x => (x.Contains("msg.device")
+                                                                    || x.Contains("msg.deviceType"))
+                                                                    && x.Contains("\"")
                                                                 );
                                     if (deviceTypeVar is not null)
                                     {
@@ -362,6 +366,7 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                                     }
 
                                     string assetIdVar = linesOfCode.FirstOrDefault(x => x.Contains("msg.assetId")
+                                                                    && x.Contains("\"")
                                                                 );
                                     if (assetIdVar is not null)
                                     {
