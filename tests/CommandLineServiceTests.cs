@@ -27,10 +27,12 @@ public class CommandLineServiceTests : IClassFixture<ConfiguratorFactory>, IDisp
     private ICommandLineService Service(string nodeRedPath) =>
         _factory.WithWebHostBuilder(builder => builder.UseSetting("NodeRedPath", nodeRedPath)).Services.GetRequiredService<ICommandLineService>();
 
-    [Fact]
-    public async Task PackagesAlreadyInstalledNeedNothing()
+    [Theory]
+    [InlineData("left-pad")]
+    [InlineData("left-pad@latest")]
+    public async Task PackagesAlreadyInstalledNeedNothing(string packageName)
     {
-        var (result, executionInfos) = await Service(_nodeRedPath).InstallNpmPackagesIfNeeded(["left-pad"], CancellationToken.None);
+        var (result, executionInfos) = await Service(_nodeRedPath).InstallNpmPackagesIfNeeded([packageName], CancellationToken.None);
 
         Assert.True(result);
         Assert.Equal(["All required packages exist"], executionInfos);
@@ -42,7 +44,18 @@ public class CommandLineServiceTests : IClassFixture<ConfiguratorFactory>, IDisp
         var (result, executionInfos) = await Service(_nodeRedPath).InstallNpmPackagesIfNeeded(["left-pad", "_invalid name"], CancellationToken.None);
 
         Assert.False(result);
-        Assert.Contains("Problem with install package _invalid name", executionInfos);
+        Assert.Equal(["Problem with install package _invalid name"], executionInfos);
+    }
+
+    [Fact]
+    public async Task AnUnreadablePackageListIsReported()
+    {
+        File.WriteAllText(Path.Combine(_nodeRedPath, "package.json"), """{"name": "node-red-project", "version": "1.0.0", "dependencies": {"left-pad": "1.0.0", "right-pad": "1.0.0"}}""");
+
+        var (result, executionInfos) = await Service(_nodeRedPath).InstallNpmPackagesIfNeeded(["left-pad"], CancellationToken.None);
+
+        Assert.False(result);
+        Assert.Equal(["Problem with getting package list"], executionInfos);
     }
 
     [Fact]

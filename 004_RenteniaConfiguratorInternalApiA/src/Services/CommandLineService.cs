@@ -55,8 +55,10 @@ public class CommandLineService : ICommandLineService
                 foreach (var packageName in packageNames)
                 {
                     // Plain substring match on the whole npm list output, so a name contained in
-                    // another package's name counts as installed.
-                    if (packageList.Contains(packageName))
+                    // another package's name counts as installed. A tag such as @latest is left
+                    // out, since the list shows the installed version in its place.
+                    var tagIndex = packageName.LastIndexOf('@');
+                    if (packageList.Contains(tagIndex > 0 ? packageName[..tagIndex] : packageName))
                     {
                         _logger.LogInformation("Package " + packageName + " exists");
                     }
@@ -113,7 +115,7 @@ public class CommandLineService : ICommandLineService
                         executionInfo.Add("Node-Red has been restarted");
                     }
                 }
-                else
+                else if (result)
                 {
                     executionInfo.Add("All required packages exist");
                 }
