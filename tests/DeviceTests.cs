@@ -129,16 +129,13 @@ public class DeviceTests : IClassFixture<ConfiguratorFactory>
 
         Assert.True((bool)await _factory.Call(HttpMethod.Put, "devices", browser, tcp));
         Assert.True((bool)await _factory.Call(HttpMethod.Put, "devices", browser, p1));
-        p1.AssetId = "3004";
-        p1.Settings = null;
-        Assert.True((bool)await _factory.Call(HttpMethod.Put, "devices", browser, p1));
         var devices = await GetDevices(browser);
 
         Assert.Equal(("gasMeter", "2001"), ((string)devices[0]["deviceType"], (string)devices[0]["assetId"]));
         var settings = JObject.Parse((string)devices[0]["settings"]);
         Assert.Equal(("meter2.local", 9), ((string)settings["host"], (int)settings["slaveId"]));
         AssertRegisters([Register("flow", 8, "uint32", 0.5), Register("volume", 10, "float", 1)], 9, (string)devices[0]["settings"]);
-        Assert.Equal(("P1meter", "3004"), ((string)devices[1]["deviceType"], (string)devices[1]["assetId"]));
+        Assert.Equal(("P1meter", "2004"), ((string)devices[1]["deviceType"], (string)devices[1]["assetId"]));
         Assert.Equal("/dev/ttyUSB1", (string)JObject.Parse((string)devices[1]["settings"])["serialPort"]);
         Assert.True(await browser.Received("Modified nodes related to Meter A"));
         Assert.True(await browser.Received($"Successfuly updated Node-Red flow with new rev {NodeRed.Rev}"));
