@@ -112,9 +112,6 @@ public class WebSocketManagerMiddleware
 
         // A client that drops without a close frame leaves the loop on an aborted socket that
         // OnDisconnected never saw, so it is unregistered here.
-        using (var scope = _scopeFactory.CreateScope())
-        {
-            scope.ServiceProvider.GetRequiredService<WebSocketConnectionManager>().RemoveAnyDisconnectedSockets();
-        }
+        context.RequestServices.GetRequiredService<WebSocketConnectionManager>().RemoveAnyDisconnectedSockets();
     }
 }
