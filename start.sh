@@ -16,4 +16,4 @@ for _ in $(seq 60); do
     sleep 1
 done
 curl -s -o /dev/null http://127.0.0.1:1880/ || { echo "Node-RED did not start; see node-red/data/node-red.log" >&2; exit 1; }
-NodeRedPath="$root/node-red/data" dotnet run --project 005_RenteniaConfiguratorInternalAPIH
+NodeRedPath="$root/node-red/data" dotnet run --project Rentenia.Configurator.InternalAPI.Host
