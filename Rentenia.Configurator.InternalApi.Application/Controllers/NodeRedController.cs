@@ -6,6 +6,7 @@ using Microsoft.Extensions.Logging;
 
 namespace Rentenia.Configurator.InternalApi.Application.Controllers
 {
+    /// <inheritdoc />
     public partial class NodeRedController : INodeRedController
     {
         private readonly INodeRedApiClient _nodeRedClient;

@@ -12,7 +12,7 @@ using Newtonsoft.Json.Linq;
 namespace Rentenia.Configurator.InternalApi.Application.Controllers
 {
     /// <summary>
-    /// Defines INodeRedController
+    /// Implements INodeRedController
     /// </summary>
     public partial class NodeRedController : INodeRedController
     {

@@ -1,6 +1,0 @@
-namespace Rentenia.Configurator.InternalApi.Application.Controllers;
-
-/// <inheritdoc />
-public partial class NodeRedController : INodeRedController
-{
-}
