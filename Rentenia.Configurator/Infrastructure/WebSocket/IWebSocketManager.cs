@@ -11,7 +11,7 @@ public interface IWebSocketManager
     ClientModel? GetDataObject(System.Net.WebSockets.WebSocket socket);
     int GetSocketsCount(string connectionType);
     void RemoveAnyDisconnectedSockets();
-    Task RemoveBrowserSocketAsync(System.Net.WebSockets.WebSocket socket, CancellationToken cancellationToken, bool forcedByServer = true);
+    Task RemoveSocketAsync(System.Net.WebSockets.WebSocket socket, CancellationToken cancellationToken, bool forcedByServer = true);
     Task TryToSendFeedbackMessagesAsync(FeedbackMessages feedbackInfo, CancellationToken cancellationToken);
     Task SendMessageToBrowserClients(string msgContent, CancellationToken cancellationToken);
 }

@@ -10,15 +10,15 @@ namespace Rentenia.Configurator.Infrastructure.WebSocket;
 
 public class WebSocketConnectionManager : IWebSocketManager
 {
-    private readonly ILogger<WebSocketConnectionManager> _logs;
+    private readonly ILogger<WebSocketConnectionManager> _logger;
 
     private ConcurrentDictionary<System.Net.WebSockets.WebSocket, ClientModel>
-        _browserSockets = new();
+        _sockets = new();
 
     public WebSocketConnectionManager(
         ILogger<WebSocketConnectionManager> logger)
     {
-        _logs = logger;
+        _logger = logger;
     }
 
     public Guid AddSocket(System.Net.WebSockets.WebSocket socket, string connectionType)
@@ -27,14 +27,14 @@ public class WebSocketConnectionManager : IWebSocketManager
         {
             ConnectionType = connectionType,
         };
-        _browserSockets.TryAdd(socket, clientObject);
+        _sockets.TryAdd(socket, clientObject);
         return clientObject.ConnectionId;
     }
 
-    public async Task RemoveBrowserSocketAsync(System.Net.WebSockets.WebSocket socket, CancellationToken cancellationToken,
+    public async Task RemoveSocketAsync(System.Net.WebSockets.WebSocket socket, CancellationToken cancellationToken,
         bool forcedByServer = true)
     {
-        _browserSockets.TryRemove(socket, out _);
+        _sockets.TryRemove(socket, out _);
 
         if (forcedByServer)
             await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, cancellationToken);
@@ -44,31 +44,31 @@ public class WebSocketConnectionManager : IWebSocketManager
 
     public void RemoveAnyDisconnectedSockets()
     {
-        foreach (var socket in _browserSockets.Keys)
+        foreach (var socket in _sockets.Keys)
         {
             if (socket.State == WebSocketState.Aborted || socket.State == WebSocketState.Closed)
-                _browserSockets.TryRemove(socket, out _);
+                _sockets.TryRemove(socket, out _);
         }
     }
 
     public int GetSocketsCount(string connectionType)
     {
-        return _browserSockets.Count(x => x.Value.ConnectionType == connectionType);
+        return _sockets.Count(x => x.Value.ConnectionType == connectionType);
     }
 
     public ClientModel? GetDataObject(System.Net.WebSockets.WebSocket socket)
     {
-        if (_browserSockets.ContainsKey(socket))
-            return _browserSockets.First(p => p.Key == socket).Value;
+        if (_sockets.ContainsKey(socket))
+            return _sockets.First(p => p.Key == socket).Value;
 
         return null;
     }
 
     public async Task TryToSendFeedbackMessagesAsync(FeedbackMessages feedbackInfo, CancellationToken cancellationToken)
     {
-        if (_browserSockets.Any(x => x.Value.ConnectionId == feedbackInfo.ClientId))
+        if (_sockets.Any(x => x.Value.ConnectionId == feedbackInfo.ClientId))
         {
-            var receiverSocket = _browserSockets.Single(x => x.Value.ConnectionId == feedbackInfo.ClientId).Key;
+            var receiverSocket = _sockets.Single(x => x.Value.ConnectionId == feedbackInfo.ClientId).Key;
 
             if (receiverSocket != null)
             {
@@ -81,9 +81,9 @@ public class WebSocketConnectionManager : IWebSocketManager
 
             }
         }
-        else if (feedbackInfo.ClientId == Guid.Empty && _browserSockets.Any(x => x.Key.State == WebSocketState.Open))
+        else if (feedbackInfo.ClientId == Guid.Empty && _sockets.Any(x => x.Key.State == WebSocketState.Open))
         {
-            await _browserSockets.First(x => x.Key.State == WebSocketState.Open).Key.SendAsync(
+            await _sockets.First(x => x.Key.State == WebSocketState.Open).Key.SendAsync(
                 new ArraySegment<byte>(feedbackInfo.MessagesToByteArray()), WebSocketMessageType.Text, true,
                 cancellationToken);
         }
@@ -91,7 +91,7 @@ public class WebSocketConnectionManager : IWebSocketManager
 
     public async Task SendMessageToBrowserClients(string msgContent, CancellationToken cancellationToken)
     {
-        foreach (var browser in _browserSockets.Where(x => x.Value.ConnectionType == "browser"))
+        foreach (var browser in _sockets.Where(x => x.Value.ConnectionType == "browser"))
             if (browser.Key.State == WebSocketState.Open)
                 await browser.Key.SendAsync(Encoding.UTF8.GetBytes(msgContent), WebSocketMessageType.Text, true,
                     cancellationToken);

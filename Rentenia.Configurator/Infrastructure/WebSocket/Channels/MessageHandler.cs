@@ -8,12 +8,12 @@ namespace Rentenia.Configurator.Infrastructure.WebSocket.Channels;
 public class MessageHandler : MessageHandlerBase
 {
     private readonly WebSocketConnectionManager _webSocketConnectionManager;
-    private readonly ILogger<MessageHandler> _logs;
+    private readonly ILogger<MessageHandler> _logger;
     
     public MessageHandler(WebSocketConnectionManager webSocketConnectionManager, ILogger<MessageHandler> logger, IServiceProvider serviceProvider)
     {
         _webSocketConnectionManager = webSocketConnectionManager;
-        _logs = logger;
+        _logger = logger;
     }
 
     public override async Task OnConnected(System.Net.WebSockets.WebSocket socket, string connectionType, CancellationToken cancellationToken)
@@ -22,7 +22,7 @@ public class MessageHandler : MessageHandlerBase
         if (connectionType == "browser")
         {
             await socket.SendAsync(
-               Encoding.ASCII.GetBytes($"{{\"client_id\":\"{socketId.ToString()}\"}}"),
+               Encoding.ASCII.GetBytes($"{{\"client_id\":\"{socketId}\"}}"),
                WebSocketMessageType.Text,
                true,
                cancellationToken);
@@ -30,19 +30,19 @@ public class MessageHandler : MessageHandlerBase
             _webSocketConnectionManager.RemoveAnyDisconnectedSockets();
         }    
 
-        _logs.LogInformation($"Connected new {connectionType} client. Current connected {_webSocketConnectionManager.GetSocketsCount(connectionType)} clients");
+        _logger.LogInformation($"Connected new {connectionType} client. Current connected {_webSocketConnectionManager.GetSocketsCount(connectionType)} clients");
     }
 
-    public override async Task OnDisconnected(System.Net.WebSockets.WebSocket socket, string type, WebSocketReceiveResult message, CancellationToken none)
+    public override async Task OnDisconnected(System.Net.WebSockets.WebSocket socket, string connectionType, WebSocketReceiveResult message, CancellationToken cancellationToken)
     {
-        await _webSocketConnectionManager.RemoveBrowserSocketAsync(socket, none, false);
+        await _webSocketConnectionManager.RemoveSocketAsync(socket, cancellationToken, false);
 
-        _logs.LogInformation($"Disconnected {type} client. Message: {message.CloseStatusDescription}. Current connected {_webSocketConnectionManager.GetSocketsCount(type)} clients");
+        _logger.LogInformation($"Disconnected {connectionType} client. Message: {message.CloseStatusDescription}. Current connected {_webSocketConnectionManager.GetSocketsCount(connectionType)} clients");
     }
 
     public override async Task ReceiveAsync(System.Net.WebSockets.WebSocket socket, string message, CancellationToken cancellationToken)
     {
-        _logs.LogInformation($"new string message: {message}");
+        _logger.LogInformation($"new string message: {message}");
 
         var clientModel = _webSocketConnectionManager.GetDataObject(socket);
         if (clientModel is not null && clientModel.ConnectionType == "node-red")
@@ -51,6 +51,6 @@ public class MessageHandler : MessageHandlerBase
         }
     }
 
-    public override Task ReceiveAsync(System.Net.WebSockets.WebSocket socket, byte[] buffer, CancellationToken none)
+    public override Task ReceiveAsync(System.Net.WebSockets.WebSocket socket, byte[] buffer, CancellationToken cancellationToken)
         => Task.CompletedTask;
 }

@@ -4,15 +4,15 @@ namespace Rentenia.Configurator.Infrastructure.WebSocket.Channels;
 
 public abstract class MessageHandlerBase
 {
-    public abstract Task ReceiveAsync(System.Net.WebSockets.WebSocket socket, string message, CancellationToken none);
+    public abstract Task ReceiveAsync(System.Net.WebSockets.WebSocket socket, string message, CancellationToken cancellationToken);
 
-    public abstract Task ReceiveAsync(System.Net.WebSockets.WebSocket socket, byte[] buffer, CancellationToken none);
+    public abstract Task ReceiveAsync(System.Net.WebSockets.WebSocket socket, byte[] buffer, CancellationToken cancellationToken);
 
     public virtual async Task OnConnected(System.Net.WebSockets.WebSocket socket, string connectionType, CancellationToken cancellationToken)
     {
     }
 
-    public virtual async Task OnDisconnected(System.Net.WebSockets.WebSocket socket, string connectionType, WebSocketReceiveResult message, CancellationToken none)
+    public virtual async Task OnDisconnected(System.Net.WebSockets.WebSocket socket, string connectionType, WebSocketReceiveResult message, CancellationToken cancellationToken)
     {
     }
 

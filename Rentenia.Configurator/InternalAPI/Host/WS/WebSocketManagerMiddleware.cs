@@ -30,15 +30,15 @@ public class WebSocketManagerMiddleware
         _scopeFactory = scopeFactory;
         _logger = logger;
         _appLifetime = appLifetime;
-        var adaptersWsPaths = configuration.GetSection("WebSockets:Paths").Get<Dictionary<string, string>>();
-        if (adaptersWsPaths.ContainsKey("Browser"))
+        var wsPaths = configuration.GetSection("WebSockets:Paths").Get<Dictionary<string, string>>();
+        if (wsPaths.ContainsKey("Browser"))
         {
-            _browserWsPath = adaptersWsPaths["Browser"];
+            _browserWsPath = wsPaths["Browser"];
         }
 
-        if (adaptersWsPaths.ContainsKey("NodeRed"))
+        if (wsPaths.ContainsKey("NodeRed"))
         {
-            _nodeRedWsPath = adaptersWsPaths["NodeRed"];
+            _nodeRedWsPath = wsPaths["NodeRed"];
         }
     }
 
@@ -55,8 +55,8 @@ public class WebSocketManagerMiddleware
         using (var scope = _scopeFactory.CreateScope())
         {
             var wsMessageHandler = scope.ServiceProvider.GetRequiredService<MessageHandler>();
-            var typeSocket = context.Request.Path == _browserWsPath ? "browser" : "node-red";
-            await wsMessageHandler.OnConnected(socket, typeSocket, token);
+            var connectionType = context.Request.Path == _browserWsPath ? "browser" : "node-red";
+            await wsMessageHandler.OnConnected(socket, connectionType, token);
         }
 
         var buffer = new List<byte>();
@@ -86,10 +86,10 @@ public class WebSocketManagerMiddleware
 
                         if (message.MessageType == WebSocketMessageType.Close)
                         {
-                            var typeSocket = context.Request.Path == _browserWsPath ? "browser" : "node-red";
+                            var connectionType = context.Request.Path == _browserWsPath ? "browser" : "node-red";
                             if (context.Request.Path == _browserWsPath || context.Request.Path == _nodeRedWsPath)
                             {
-                                await wsMessageHandler.OnDisconnected(socket, typeSocket, message, token);
+                                await wsMessageHandler.OnDisconnected(socket, connectionType, message, token);
                             }
                         }
                     }
@@ -97,7 +97,7 @@ public class WebSocketManagerMiddleware
                     buffer.Clear();
                 }
             }
-            catch (OperationCanceledException ocex)
+            catch (OperationCanceledException)
             {
                 buffer.Clear();
                 _logger.LogWarning("Connection was closed by cancellation token");
