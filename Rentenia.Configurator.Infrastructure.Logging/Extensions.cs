@@ -126,7 +126,7 @@ public static class Extensions
     /// </summary>
     private static LoggerConfiguration WriteToConsole(this LoggerConfiguration loggerConfiguration, ConsoleConfiguration console)
     {
-        var resultLoggerConfig = loggerConfiguration
+        loggerConfiguration
                                  .WriteTo.Async(
                                      wt => wt.Console(
                                          console.MinimumLevel,
@@ -176,18 +176,18 @@ public static class Extensions
 /// </summary>
 internal class PropertiesEnrich : ILogEventEnricher
 {
-    public void Enrich(LogEvent le, ILogEventPropertyFactory lepf)
+    public void Enrich(LogEvent logEvent, ILogEventPropertyFactory propertyFactory)
     {
-        RemoveProperties(le);
+        RemoveProperties(logEvent);
     }
 
-    private static void RemoveProperties(LogEvent le)
+    private static void RemoveProperties(LogEvent logEvent)
     {
-        le.RemovePropertyIfPresent("SourceContext");
-        le.RemovePropertyIfPresent("RequestId");
-        le.RemovePropertyIfPresent("ParentId");
-        le.RemovePropertyIfPresent("ActionId");
-        le.RemovePropertyIfPresent("SpanId");
-        le.RemovePropertyIfPresent("EventId");
+        logEvent.RemovePropertyIfPresent("SourceContext");
+        logEvent.RemovePropertyIfPresent("RequestId");
+        logEvent.RemovePropertyIfPresent("ParentId");
+        logEvent.RemovePropertyIfPresent("ActionId");
+        logEvent.RemovePropertyIfPresent("SpanId");
+        logEvent.RemovePropertyIfPresent("EventId");
     }
 }

@@ -64,8 +64,8 @@ internal class RequestBodyMiddleware : IMiddleware
             // Rewinding relies on buffering being enabled earlier. If it fails, the exception is
             // caught and logged below.
             _contextAccessor.HttpContext?.Request.Body.Seek(0, SeekOrigin.Begin);
-            using var stream = new StreamReader(_contextAccessor.HttpContext.Request.Body);
-            var body = await stream.ReadToEndAsync();
+            using var reader = new StreamReader(_contextAccessor.HttpContext.Request.Body);
+            var body = await reader.ReadToEndAsync();
 
             // The body is attached only when a RequestTelemetry feature is present on the request;
             // otherwise it is dropped.
