@@ -307,16 +307,16 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                 Messages = new[] { new FeedbackMessage { CommandType = FeedbackMessageCommandType.Information, Message = $"Checking required packages - {requiredPackages.Count} items" } }
             }, cancellationToken);
 
-            var (success, installedOrAlreadyInstalledPackages) = await _commandLineService.InstallNpmPackagesIfNeeded(requiredPackages.ToArray(), cancellationToken);
+            var (success, executionInfos) = await _commandLineService.InstallNpmPackagesIfNeeded(requiredPackages.ToArray(), cancellationToken);
 
             if (success)
             {
-                if (installedOrAlreadyInstalledPackages.Length > 0)
+                if (executionInfos.Length > 0)
                 {
                     await _websocketManager.TryToSendFeedbackMessagesAsync(new FeedbackMessages
                     {
                         ClientId = feedbackClientId,
-                        Messages = installedOrAlreadyInstalledPackages.Select(x => new FeedbackMessage { CommandType = FeedbackMessageCommandType.Information, Message = x }).ToArray()
+                        Messages = executionInfos.Select(x => new FeedbackMessage { CommandType = FeedbackMessageCommandType.Information, Message = x }).ToArray()
                     }, cancellationToken);
                 }
             }
@@ -329,7 +329,7 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                     new FeedbackMessage { CommandType = FeedbackMessageCommandType.Error, Message = $"Problem with verification of packages" }
                 };
 
-                messages.AddRange(installedOrAlreadyInstalledPackages.Select(x => new FeedbackMessage { CommandType = FeedbackMessageCommandType.Information, Message = x }).ToArray());
+                messages.AddRange(executionInfos.Select(x => new FeedbackMessage { CommandType = FeedbackMessageCommandType.Information, Message = x }).ToArray());
 
                 await _websocketManager.TryToSendFeedbackMessagesAsync(new FeedbackMessages
                 {

@@ -34,7 +34,7 @@ public class CommandLineService : ICommandLineService
 
         if (!string.IsNullOrEmpty(nodeRedPath))
         {
-            var result1 = await Cli
+            var commandResult = await Cli
                 .Wrap("npm")
                 .WithArguments("list")
                 .WithWorkingDirectory(nodeRedPath)
@@ -42,12 +42,12 @@ public class CommandLineService : ICommandLineService
                 .ExecuteBufferedAsync();
 
             _logger.LogInformation(
-                $"Execution npm list - status: {result1.IsSuccess}, output: {result1.StandardOutput}"
+                $"Execution npm list - status: {commandResult.IsSuccess}, output: {commandResult.StandardOutput}"
             );
 
-            if (result1.IsSuccess)
+            if (commandResult.IsSuccess)
             {
-                var packageList = result1.StandardOutput;
+                var packageList = commandResult.StandardOutput;
                 result = true;
 
                 var installedPackageCount = 0;
@@ -66,7 +66,7 @@ public class CommandLineService : ICommandLineService
                     {
                         // The "--" stops npm from reading a package name that starts with a dash
                         // as an option.
-                        result1 = await Cli
+                        commandResult = await Cli
                             .Wrap("npm")
                             .WithArguments(new[] { "install", "--", packageName })
                             .WithWorkingDirectory(nodeRedPath)
@@ -74,16 +74,16 @@ public class CommandLineService : ICommandLineService
                             .ExecuteBufferedAsync();
 
                         _logger.LogInformation(
-                            $"Execution npm install {packageName} - status: {result1.IsSuccess}, output: {result1.StandardOutput}"
+                            $"Execution npm install {packageName} - status: {commandResult.IsSuccess}, output: {commandResult.StandardOutput}"
                         );
 
-                        if (result1.IsSuccess)
+                        if (commandResult.IsSuccess)
                         {
                             installedPackageCount++;
                         }
                         else
                         {
-                            _logger.LogWarning("Cmd error - " + result1.StandardError);
+                            _logger.LogWarning("Cmd error - " + commandResult.StandardError);
 
                             executionInfo.Add("Problem with install package " + packageName);
                             // One failed install marks the whole call failed, but the loop still
@@ -99,14 +99,14 @@ public class CommandLineService : ICommandLineService
                 {
                     executionInfo.Add($"Installed {installedPackageCount} packages");
                     
-                    result1 = await Cli
+                    commandResult = await Cli
                         .Wrap("sudo")
                         .WithArguments("systemctl restart nodered")
                         .WithWorkingDirectory(nodeRedPath)
                         .WithValidation(CommandResultValidation.None)
                         .ExecuteBufferedAsync();
 
-                    if (result1.IsSuccess)
+                    if (commandResult.IsSuccess)
                     {
                         // Gives the restarted service time to come up before the caller continues;
                         // cancellation here throws instead of returning.
@@ -122,7 +122,7 @@ public class CommandLineService : ICommandLineService
             }
             else
             {
-                _logger.LogWarning("Cmd error - " + result1.StandardError);
+                _logger.LogWarning("Cmd error - " + commandResult.StandardError);
 
                 executionInfo.Add("Problem with getting package list");
             }

@@ -1,7 +1,7 @@
 namespace Rentenia.Configurator.InternalApi.Application.Services;
 
 /// <summary>
-/// One call covers the whole package list and returns a single flag plus a version list, so callers
+/// One call covers the whole package list and returns a single flag plus a list of messages, so callers
 /// check both values together rather than one result per package.
 /// </summary>
 public interface ICommandLineService
@@ -22,7 +22,7 @@ public interface ICommandLineService
     /// </item>
     /// <item>
     ///     <term>second item in tuple</term>
-    ///     <description> List of the packages with actual version</description>
+    ///     <description> Messages on what was found, installed or failed</description>
     /// </item>
     /// </list>
     /// </returns>
