@@ -20,9 +20,6 @@ public partial class NodeRedController : INodeRedController {
 
    public async Task<bool> AddDevice(Guid feedbackClientId, DeviceInfo deviceInfo, CancellationToken cancellationToken) {
       bool result = false;
-      var jsonSettings = new JsonSerializerSettings() {
-         ContractResolver = new CamelCasePropertyNamesContractResolver()
-      };
       // A null or empty flows response skips all work, sends no feedback, and returns false.
       var flowsJson = await _nodeRedClient.GetFlows(cancellationToken);
       if (!string.IsNullOrEmpty(flowsJson)) {

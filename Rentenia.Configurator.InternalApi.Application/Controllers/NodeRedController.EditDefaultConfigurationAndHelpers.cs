@@ -30,8 +30,6 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
         public async Task<bool> EditDefaultConfiguration(Guid feedbackClientId, string logicId, string projectName, BrokerSettings brokerSettings, CancellationToken cancellationToken)
         {
             bool result = false;
-            var jsonSettings = new JsonSerializerSettings();
-            jsonSettings.ContractResolver = new Newtonsoft.Json.Serialization.CamelCasePropertyNamesContractResolver();
 
             string nodeRedJson = await _nodeRedClient.GetFlows(cancellationToken);
 

@@ -36,13 +36,6 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
         {
             bool result = false;
 
-            // The settings object is built and discarded, so it has no effect on the serialization
-            // below.
-            _ = new JsonSerializerSettings
-            {
-                ContractResolver = new CamelCasePropertyNamesContractResolver()
-            };
-
             string nodeRedJson = await _nodeRedClient.GetFlows(cancellationToken);
 
             bool flowsChanged = false;
@@ -317,11 +310,6 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                                 }
                         ]
                     }, cancellationToken);
-
-            _ = new JsonSerializerSettings
-            {
-                ContractResolver = new CamelCasePropertyNamesContractResolver()
-            };
 
             string nodeRedJson = await _nodeRedClient.GetFlows(cancellationToken);
 
