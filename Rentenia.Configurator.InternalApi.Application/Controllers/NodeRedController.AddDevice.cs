@@ -62,7 +62,7 @@ public partial class NodeRedController : INodeRedController {
                if (deviceInfo.CommunicationProtocolType == "TCP") {
                   // DeserializeObject gives null for the JSON literal null. Later member accesses
                   // would then throw.
-                  ModbusTcpConfiguration tcpSettings = Newtonsoft.Json.JsonConvert.DeserializeObject<ModbusTcpConfiguration>(deviceInfo.Settings);
+                  ModbusTcpConfiguration tcpSettings = JsonConvert.DeserializeObject<ModbusTcpConfiguration>(deviceInfo.Settings);
                   string nodeNamePrefix = $"Modbus {tcpSettings.Host}";
                   // A TCP client is reused only on an exact host and port match, and it may sit on
                   // any tab. The (int) cast throws if a tcp client node lacks tcpPort.
@@ -105,7 +105,7 @@ public partial class NodeRedController : INodeRedController {
                      }
                   }
                } else if (deviceInfo.CommunicationProtocolType == "RTU") {
-                  ModbusRtuConfiguration serialSettings = Newtonsoft.Json.JsonConvert.DeserializeObject<ModbusRtuConfiguration>(deviceInfo.Settings);
+                  ModbusRtuConfiguration serialSettings = JsonConvert.DeserializeObject<ModbusRtuConfiguration>(deviceInfo.Settings);
                   // A port path ending in ACM0 gets the onboard RS485 label. Any other path is
                   // named after the port itself.
                   string nodeNamePrefix = serialSettings.SerialPort.EndsWith("ACM0") ? $"Serial onboard RS485 port" : $"Serial {serialSettings.SerialPort} port";
@@ -177,7 +177,7 @@ public partial class NodeRedController : INodeRedController {
                   }
                }
             } else if (deviceInfo.CommunicationProtocol == "SERIAL" && deviceInfo.CommunicationProtocolType == "P1" && !string.IsNullOrEmpty(deviceInfo.Settings)) {
-               SerialConfiguration serialSettings = Newtonsoft.Json.JsonConvert.DeserializeObject<SerialConfiguration>(deviceInfo.Settings);
+               SerialConfiguration serialSettings = JsonConvert.DeserializeObject<SerialConfiguration>(deviceInfo.Settings);
                // A port counts as occupied when any serial-port node on any tab uses this device
                // path. P1 devices never share a port; the error message is sent and nothing is
                // added.

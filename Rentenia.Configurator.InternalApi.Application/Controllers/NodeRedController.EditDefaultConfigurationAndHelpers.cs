@@ -127,7 +127,7 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                     var log1minNode = flows.FirstOrDefault(x => (string)x["type"] == "inject" && (string)x["name"] == "LOG  1min");
                     // The inject node must have at least one target on its first output. Only the
                     // first target is treated as the node to refresh.
-                    if (log1minNode != null && log1minNode["wires"][0].HasValues != false)
+                    if (log1minNode != null && log1minNode["wires"][0].HasValues)
                     {
                         // Update function in node
                         var id = (string)log1minNode["wires"][0][0];

@@ -92,7 +92,7 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                         {
                             string connectedToNodeId = (string)devFunction["wires"][0][0];
 
-                            Newtonsoft.Json.Linq.JToken connectedNode = array.First(x => (string)x["id"] == connectedToNodeId);
+                            JToken connectedNode = array.First(x => (string)x["id"] == connectedToNodeId);
 
                             // The loop stops at a node with no outgoing wire. connectedNode is
                             // then not a getter, its "server" is usually null, and no
