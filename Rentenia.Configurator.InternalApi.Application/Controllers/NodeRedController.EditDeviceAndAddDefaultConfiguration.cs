@@ -46,11 +46,11 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
 
                 // A hard cast: it throws if the response has no "flows" array, or if "flows" is
                 // some other token type.
-                JArray array = (JArray)json["flows"];
+                JArray flows = (JArray)json["flows"];
 
                 if (deviceInfo.CommunicationProtocol == "MODBUS")
                 {
-                    JToken devFunction = array.FirstOrDefault(x =>
+                    JToken devFunction = flows.FirstOrDefault(x =>
                         (string)x["type"] == "function"
                         && (string)x["id"] == deviceInfo.RelatedId);
 
@@ -92,7 +92,7 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                         {
                             string connectedToNodeId = (string)devFunction["wires"][0][0];
 
-                            JToken connectedNode = array.First(x => (string)x["id"] == connectedToNodeId);
+                            JToken connectedNode = flows.First(x => (string)x["id"] == connectedToNodeId);
 
                             // The loop stops at a node with no outgoing wire. connectedNode is
                             // then not a getter, its "server" is usually null, and no
@@ -103,7 +103,7 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                                 if (connectedNode["wires"][0].HasValues)
                                 {
                                     connectedToNodeId = (string)connectedNode["wires"][0][0];
-                                    connectedNode = array.First(x => (string)x["id"] == connectedToNodeId);
+                                    connectedNode = flows.First(x => (string)x["id"] == connectedToNodeId);
                                 }
                                 else
                                 {
@@ -114,7 +114,7 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                             // Only a "modbus-client" config node whose id equals the getter's
                             // "server" field is accepted, so client nodes shared by other getters
                             // are edited as well.
-                            modbusServerNode = array.FirstOrDefault(x => (string)x["type"] == "modbus-client" && (string)x["id"] == (string)connectedNode["server"]);
+                            modbusServerNode = flows.FirstOrDefault(x => (string)x["type"] == "modbus-client" && (string)x["id"] == (string)connectedNode["server"]);
                         }
 
                         if (deviceInfo.CommunicationProtocolType == "TCP"
@@ -133,12 +133,11 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                             }
 
                             // ModifyRegisterList returns the rewritten function source, or
-                            // null/empty when there is nothing to change. Despite its name, NodeId
-                            // holds that source.
-                            string NodeId = ModifyRegisterList(devFunc, config.Registers);
-                            if (!string.IsNullOrEmpty(NodeId))
+                            // null/empty when there is nothing to change.
+                            string modifiedFunc = ModifyRegisterList(devFunc, config.Registers);
+                            if (!string.IsNullOrEmpty(modifiedFunc))
                             {
-                                devFunc = NodeId;
+                                devFunc = modifiedFunc;
                                 flowsChanged = true;
                             }
 
@@ -162,10 +161,10 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                                 flowsChanged = true;
                             }
 
-                            string NodeId = ModifyRegisterList(devFunc, config.Registers);
-                            if (!string.IsNullOrEmpty(NodeId))
+                            string modifiedFunc = ModifyRegisterList(devFunc, config.Registers);
+                            if (!string.IsNullOrEmpty(modifiedFunc))
                             {
-                                devFunc = NodeId;
+                                devFunc = modifiedFunc;
                                 flowsChanged = true;
                             }
 
@@ -193,7 +192,7 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                     // port is left as it is, as in the Modbus branches.
                     SerialConfiguration config = string.IsNullOrEmpty(deviceInfo.Settings) ? null : JsonConvert.DeserializeObject<SerialConfiguration>(deviceInfo.Settings);
 
-                    JToken devFunction = array.FirstOrDefault(x =>
+                    JToken devFunction = flows.FirstOrDefault(x =>
                         (string)x["type"] == "function"
                         && (string)x["id"] == deviceInfo.RelatedId);
 
@@ -219,13 +218,13 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
 
                         // Finds the "serial in" node that has the function's id among any of its
                         // output wires, across all ports.
-                        JToken serialInNode = array.FirstOrDefault(x => (string)x["type"] == "serial in"
+                        JToken serialInNode = flows.FirstOrDefault(x => (string)x["type"] == "serial in"
                                                             && x["wires"].SelectMany(y => y).Values<string>().Contains((string)devFunction["id"]));
                         if (serialInNode != null && config != null)
                         {
                             // First() throws when the referenced serial-port config node is
                             // absent.
-                            JToken serialNode = array.First(x => (string)x["type"] == "serial-port" && (string)x["id"] == (string)serialInNode["serial"]);
+                            JToken serialNode = flows.First(x => (string)x["type"] == "serial-port" && (string)x["id"] == (string)serialInNode["serial"]);
                             serialNode["serialport"] = config.SerialPort;
                             serialNode["serialbaud"] = config.Baudrate;
                             serialNode["databits"] = config.DataBits;
@@ -321,13 +320,13 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
 
                 JObject json = JObject.Parse(nodeRedJson);
 
-                JArray array = (JArray)json["flows"];
+                JArray flows = (JArray)json["flows"];
 
-                if (array.All(x => !((string)x["type"] == "exec" && (string)x["command"] == "ifconfig")))
+                if (flows.All(x => !((string)x["type"] == "exec" && (string)x["command"] == "ifconfig")))
                 {
                     // CreateDefault mutates the array in place, so json.ToString() below picks up
                     // the added nodes.
-                    _nodeRedHelper.CreateDefault(array, localId, projectName, brokerSettings);
+                    _nodeRedHelper.CreateDefault(flows, localId, projectName, brokerSettings);
 
                     await _websocketManager.TryToSendFeedbackMessagesAsync(
                         new FeedbackMessages
