@@ -43,19 +43,19 @@ public partial class NodeRedController : INodeRedController {
                   // New nodes stack 40 units below the lowest flex getter on the tab. For example,
                   // a lowest flex getter at y=280 puts the new one at y=320.
                   flexGetterPosition["y"] = (int)flexGetter["y"] + 40;
-                  string fgId = (string)flexGetter["id"];
-                  var addFunction = flows
-                     .Where(x => (string)x["type"] == "function" && (string)x["z"] == daqTabId && x["wires"].SelectMany(y => y).Values<string>().Contains(fgId))
+                  string flexGetterId = (string)flexGetter["id"];
+                  var flexGetterFunction = flows
+                     .Where(x => (string)x["type"] == "function" && (string)x["z"] == daqTabId && x["wires"].SelectMany(y => y).Values<string>().Contains(flexGetterId))
                      .OrderByDescending(x => (int)x["y"])
                      .FirstOrDefault();
-                  if (addFunction != null) {
+                  if (flexGetterFunction != null) {
                      // If a function already feeds that flex getter, both new nodes move 40 below
                      // that function instead. For example, a function at (330, 360) puts the new
                      // flex getter at y=400 and the new function at (330, 400), so the pair sits
                      // on one row.
-                     flexGetterPosition["y"] = (int)addFunction["y"] + 40;
-                     functionPosition["x"] = addFunction["x"];
-                     functionPosition["y"] = (int)addFunction["y"] + 40;
+                     flexGetterPosition["y"] = (int)flexGetterFunction["y"] + 40;
+                     functionPosition["x"] = flexGetterFunction["x"];
+                     functionPosition["y"] = (int)flexGetterFunction["y"] + 40;
                   }
                }
                string newFlexGetterId = string.Empty;
@@ -164,15 +164,15 @@ public partial class NodeRedController : INodeRedController {
                      var newFunctionNodeId = _nodeRedHelper.AddModbusDataParser(flows, daqTabId);
                      ((JArray)newFlexGetter["wires"][0]).Add(newFunctionNodeId);
                      // create|append mqttout
-                     var existingParsingFunction = flows.FirstOrDefault(x => (string)x["type"] == "buffer-parser" && (string)x["z"] == daqTabId);
+                     var bufferParser = flows.FirstOrDefault(x => (string)x["type"] == "buffer-parser" && (string)x["z"] == daqTabId);
                      // The formatter is matched by its exact name "prepare mqtt message", so it is
                      // shared by Modbus and P1 devices.
                      var existingMessageFormatter = flows.FirstOrDefault(x => (string)x["type"] == "function" && (string)x["z"] == daqTabId && (string)x["name"] == "prepare mqtt message");
                      if (existingMessageFormatter != null) {
-                        ((JArray)existingParsingFunction["wires"][0]).Add(existingMessageFormatter["id"]);
+                        ((JArray)bufferParser["wires"][0]).Add(existingMessageFormatter["id"]);
                      } else {
                         string newDataMessageFormatterFunctionId = _nodeRedHelper.AddDataMessageFormatter(flows, daqTabId);
-                        ((JArray)existingParsingFunction["wires"][0]).Add(newDataMessageFormatterFunctionId);
+                        ((JArray)bufferParser["wires"][0]).Add(newDataMessageFormatterFunctionId);
                      }
                   }
                }
