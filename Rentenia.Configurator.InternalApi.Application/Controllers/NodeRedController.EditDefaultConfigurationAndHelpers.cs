@@ -49,27 +49,27 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                     // whitespace-free body has both an object literal starting with logic_id and a
                     // global.set of logdata. Spacing in the flow therefore does not affect the
                     // match.
-                    var localLogDataListener = flows.FirstOrDefault(x => {
-                        bool condition = (string)x["type"] == "function";
+                    var nodeWithInfoAboutProject = flows.FirstOrDefault(x => {
+                        bool isFunctionNode = (string)x["type"] == "function";
                         string? funcBody = string.Empty;
-                        if(condition) {
+                        if(isFunctionNode) {
                             // The null-forgiving cast still throws when a function node has no
                             // func property.
                             funcBody = ((string)x["func"])!.Replace(" ", "").Replace("\n", "");
                         }
-                        return condition && funcBody.Contains("{logic_id:\"") && funcBody.Contains("global.set(\"logdata\",");
+                        return isFunctionNode && funcBody.Contains("{logic_id:\"") && funcBody.Contains("global.set(\"logdata\",");
                         });
-                    if (localLogDataListener != null)
+                    if (nodeWithInfoAboutProject != null)
                     {
                         // Update logic id or insert the passed logic id.
-                        var funcBody = (string)localLogDataListener["func"]!;
+                        var funcBody = (string)nodeWithInfoAboutProject["func"]!;
                         // The function text is stripped of spaces and newlines, cut at every
                         // brace, and the first chunk holding logic_id is split on commas into
                         // key:value pairs; Single throws when that chunk has no logic_id or
                         // projectname pair, or more than one.
-                        var p = funcBody.Replace(" ", "").Replace("\n", "").Split(new char[] { '{', '}' }, StringSplitOptions.RemoveEmptyEntries)
+                        var pairs = funcBody.Replace(" ", "").Replace("\n", "").Split(new char[] { '{', '}' }, StringSplitOptions.RemoveEmptyEntries)
                             .First(x => x.Contains("logic_id:\"")).Split(",");
-                        var logicIdPart = p.Single(x => x.StartsWith("logic_id:")).Replace("logic_id:", "").Replace("\"", "");
+                        var logicIdPart = pairs.Single(x => x.StartsWith("logic_id:")).Replace("logic_id:", "").Replace("\"", "");
 
                         if(string.IsNullOrEmpty(logicIdPart))
                         {
@@ -85,7 +85,7 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                         // The pair list comes from the stripped text, so the old value is matched
                         // in the body by its field, not by its text: a name holding a space, such
                         // as My Project, is read here as MyProject.
-                        var projectNamePart = p.Single(x => x.StartsWith("projectname:")).Replace("projectname:", "").Replace("\"", "");
+                        var projectNamePart = pairs.Single(x => x.StartsWith("projectname:")).Replace("projectname:", "").Replace("\"", "");
                         if(string.IsNullOrEmpty(projectNamePart))
                         {
                             funcBody = Regex.Replace(funcBody, "projectname:\\s*\"\"", _ => $"projectname: \"{projectName}\"");
@@ -95,7 +95,7 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                             // Like the logic id, only the projectname field's value is replaced.
                             funcBody = Regex.Replace(funcBody, "projectname:\\s*\"[^\"]*\"", _ => $"projectname: \"{projectName}\"");
                         }
-                        localLogDataListener["func"] = funcBody;
+                        nodeWithInfoAboutProject["func"] = funcBody;
                     }
 
                     var mqttBrokers = flows.Where(x => (string)x["type"] == "mqtt-broker").ToArray();
@@ -158,13 +158,13 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                                 // id puts the new nodes on the current node's tab, and the
                                 // generated id keeps the wired node distinct from existing flow
                                 // nodes.
-                                var wcoNodes = JArray.Parse(configString.Replace("5be98c668f933e55", (string)currentNode["z"]!).Replace("930232847dc151d2", uniqueId));
+                                var websocketOutNodes = JArray.Parse(configString.Replace("5be98c668f933e55", (string)currentNode["z"]!).Replace("930232847dc151d2", uniqueId));
                                 // The template is expected to hold exactly two nodes; any other
                                 // count skips the insert without feedback.
-                                if (wcoNodes.Count == 2)
+                                if (websocketOutNodes.Count == 2)
                                 {
-                                    flows.Add(wcoNodes[0]);
-                                    flows.Add(wcoNodes[1]);
+                                    flows.Add(websocketOutNodes[0]);
+                                    flows.Add(websocketOutNodes[1]);
 
                                     // Connect websocket node
                                     ((JArray)currentNode["wires"][0]!).Add(uniqueId);
