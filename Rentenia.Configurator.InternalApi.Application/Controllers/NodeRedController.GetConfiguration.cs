@@ -78,7 +78,7 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                         // splitting that on commas gives "key:value" pairs. For example
                         // {logic_id:"a1",projectname:"Farm"} yields logic_id:"a1" and
                         // projectname:"Farm", read below as a1 and Farm.
-                        string[] nodeWithInformation = ((string)nodeWithInfoAboutProject["func"]).Replace(" ", "").Replace("\n", "")
+                        string[] pairs = ((string)nodeWithInfoAboutProject["func"]).Replace(" ", "").Replace("\n", "")
                                                         .Split(new char[] { '{', '}' },
                                                                 StringSplitOptions.RemoveEmptyEntries)
                                                         .First(x => x.Contains("logic_id:\""))
@@ -87,7 +87,7 @@ namespace Rentenia.Configurator.InternalApi.Application.Controllers
                         // Single throws if logic_id is missing or appears twice in the literal; a
                         // comma inside a quoted value also breaks the pairs apart. The project
                         // name is read from the unstripped code, so a space in it stays.
-                        configuration.LogicId = nodeWithInformation.Single(x => x.StartsWith("logic_id:")).Replace("logic_id:", "").Replace("\"", "");
+                        configuration.LogicId = pairs.Single(x => x.StartsWith("logic_id:")).Replace("logic_id:", "").Replace("\"", "");
                         configuration.ProjectName = Regex.Match((string)nodeWithInfoAboutProject["func"], "projectname:\\s*\"([^\"]*)\"").Groups[1].Value;
                     }
                     else

@@ -40,11 +40,11 @@ public partial class NodeRedController : INodeRedController
             // Joining can leave doubled commas, which the JSON parser would reject.
             json = json.Replace(",,", ",");
 
-            dynamic parsedFunc = JsonConvert.DeserializeObject(json);
+            dynamic parsedRegisters = JsonConvert.DeserializeObject(json);
 
-            if (parsedFunc != null)
+            if (parsedRegisters != null)
             {
-                modbusRegisters = ((IEnumerable<dynamic>)parsedFunc).Select(x => new ModbusRegister
+                modbusRegisters = ((IEnumerable<dynamic>)parsedRegisters).Select(x => new ModbusRegister
                 {
                     Value = x.value,
                     Address = x.address,
