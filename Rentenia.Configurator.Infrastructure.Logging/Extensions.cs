@@ -127,11 +127,11 @@ public static class Extensions
     private static LoggerConfiguration WriteToConsole(this LoggerConfiguration loggerConfiguration, ConsoleConfiguration console)
     {
         loggerConfiguration
-                                 .WriteTo.Async(
-                                     wt => wt.Console(
-                                         console.MinimumLevel,
-                                         outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj} <s:{SourceContext}>{NewLine}{Exception}",
-                                         theme: AnsiConsoleTheme.Code)); 
+            .WriteTo.Async(
+                wt => wt.Console(
+                    console.MinimumLevel,
+                    outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj} <s:{SourceContext}>{NewLine}{Exception}",
+                    theme: AnsiConsoleTheme.Code)); 
         
         return loggerConfiguration;
     }
