@@ -8,7 +8,6 @@ using Rentenia.Configurator.InternalApi.Application.Utilities;
 using Rentenia.Configurator.InternalApi.Dto;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Newtonsoft.Json.Serialization;
 
 namespace Rentenia.Configurator.InternalApi.Application.Controllers;
 

@@ -6,7 +6,6 @@ using Rentenia.Configurator.InternalApi.Dto;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Newtonsoft.Json.Serialization;
 
 using System.Text.RegularExpressions;
 
